@@ -38,7 +38,7 @@ namespace nam2line_load_csv
                             if (line.Length == 0 || (line[0] != 'h' && line[0] != 'r' && line[0] != 'd'))
                                 continue;
                             // Fields are split on single spaces, so the time, source, destination
-                            // and size must sit at indexes 2, 4, 6 and 8; doubled spaces would
+                            // and size must sit at indexes 2, 4, 6 and 10; doubled spaces would
                             // shift them.
                             string[] items = line.Split(' ');
                             float time = float.Parse(items[2], CultureInfo.InvariantCulture);
@@ -46,23 +46,23 @@ namespace nam2line_load_csv
                             if (line[0] == 'h') {
                                 // Rows are keyed by whole seconds, while event times are
                                 // fractional. For example, with lastTime 0 and an event at 3.5,
-                                // zero rows are written for seconds 1 and 2, then second 3 gets
-                                // the accumulated loads.
+                                // second 1 gets the accumulated loads, then zero rows are written
+                                // for seconds 2 and 3.
                                 if (time > lastTime+1) {
-                                    while (time - lastTime > 2) {
-                                        lastTime++;
-                                        sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0};{1};{2}", lastTime, 0, 0));
-                                    }
                                     lastTime++;
                                     // loadTo is the nodeFrom -> nodeTo column, so it is written
                                     // before loadFrom to match the header order.
                                     sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0};{1};{2}", lastTime, loadTo, loadFrom));
                                     loadTo = 0;
                                     loadFrom = 0;
+                                    while (time - lastTime > 1) {
+                                        lastTime++;
+                                        sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0};{1};{2}", lastTime, 0, 0));
+                                    }
                                 }
                                 int from = int.Parse(items[4], CultureInfo.InvariantCulture);
                                 int to = int.Parse(items[6], CultureInfo.InvariantCulture);
-                                int bytes = int.Parse(items[8], CultureInfo.InvariantCulture);
+                                int bytes = int.Parse(items[10], CultureInfo.InvariantCulture);
                                 if (from == nodeFrom && to == nodeTo)
                                     loadTo += bytes;
                                 if (from == nodeTo && to == nodeFrom)
